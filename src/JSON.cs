@@ -36,9 +36,9 @@ namespace KSeFManager
 		{
 			if (!first)
 			{
-				// AppendLine ends every line with a two-character newline on Windows. Removing it
-				// lets a comma follow the previous entry on the same line.
-				json.Remove(json.Length - 2, 2);
+				// AppendLine ends every line with Environment.NewLine ("\r\n" on Windows, "\n" under
+				// Mono). Removing it lets a comma follow the previous entry on the same line.
+				json.Remove(json.Length - Environment.NewLine.Length, Environment.NewLine.Length);
 				json.AppendLine(",");
 			}
 			if (name != "")
@@ -57,7 +57,7 @@ namespace KSeFManager
 		{
 			if (!first)
 			{
-				json.Remove(json.Length - 2, 2);
+				json.Remove(json.Length - Environment.NewLine.Length, Environment.NewLine.Length);
 				json.AppendLine(",");
 			}
 			if (name != "")
@@ -134,7 +134,7 @@ namespace KSeFManager
 
 			if (!first)
 			{
-				json.Remove(json.Length - 2, 2);
+				json.Remove(json.Length - Environment.NewLine.Length, Environment.NewLine.Length);
 				json.AppendLine(",");
 			}
 			// Only integers are written unquoted. Every other value, bools included, becomes a

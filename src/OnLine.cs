@@ -16,7 +16,7 @@ namespace KSeFManager
 	/// </summary>
 	internal class OnLine
 	{
-		private const string KSEF_URI = "https://ksef.mf.gov.pl";
+		private static readonly string KSEF_URI = Environment.GetEnvironmentVariable("KSEF_URI") ?? "https://ksef.mf.gov.pl";
 		/// <summary>
 		/// Sent on every call made within an open session. The challenge and session-init calls
 		/// pass null instead.
@@ -274,13 +274,13 @@ namespace KSeFManager
 		}
 		public JSON InvoiceGetAsHTML(string token, string KSeFReferenceNumber)
 		{
-			// The invoice XML is rendered with the stylesheet at its published schema address,
-			// which is loaded over the network on every call.
+			// The invoice XML is rendered with the stylesheet that KSEF_STYLESHEET names, by default
+			// its published schema address, which is loaded over the network on every call.
 			XPathDocument document = new XPathDocument(Utils.StringToStream(Utils.HTTPSRequest(KSEF_URI + "/api/online/Invoice/Get/" + KSeFReferenceNumber, "GET", "", "", Header(token))));
 			Stream buffer = new MemoryStream();
 
 			XslTransform transform = new XslTransform();
-			transform.Load("http://crd.gov.pl/wzor/2023/06/29/12648/styl.xsl");
+			transform.Load(Environment.GetEnvironmentVariable("KSEF_STYLESHEET") ?? "http://crd.gov.pl/wzor/2023/06/29/12648/styl.xsl");
 			XsltArgumentList arguments = new XsltArgumentList();
 			transform.Transform(document, arguments, buffer);
 			// Rewinds the stream so the rendered HTML is read from the start.
