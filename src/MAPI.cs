@@ -71,11 +71,7 @@ namespace KSeFManager
 			Free<MapiRecipDesc>(message.recips, recipients.Count);
 			Free<MapiFileDesc>(message.files, attachments.Count);
 
-			if (error == 0)
-			{
-				return "";
-			}
-			return "MAPI error " + error;
+			return error == 0 ? "" : "MAPI error " + error;
 		}
 
 		private static IntPtr ToArray<T>(List<T> items)
