@@ -75,6 +75,7 @@ namespace KSeFManager
 		{
 			space = space.Substring(0, space.Length - 1);
 			json.AppendLine(space + "}");
+			first = false;
 		}
 		public void CloseTable()
 		{
@@ -126,16 +127,16 @@ namespace KSeFManager
 			{
 				return;
 			}
-			if (v == null)
-			{
-				json.AppendLine(space + "\"" + name + "\": null");
-				return;
-			}
-
 			if (!first)
 			{
 				json.Remove(json.Length - Environment.NewLine.Length, Environment.NewLine.Length);
 				json.AppendLine(",");
+			}
+			first = false;
+			if (v == null)
+			{
+				json.AppendLine(space + "\"" + name + "\": null");
+				return;
 			}
 			// Only integers are written unquoted. Every other value, bools included, becomes a
 			// quoted string.
@@ -145,9 +146,8 @@ namespace KSeFManager
 			}
 			else
 			{
-				json.AppendLine(space + "\"" + name + "\": \"" + v + "\"");
+				json.AppendLine(space + "\"" + name + "\": \"" + v.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"");
 			}
-			first = false;
 		}
 		public void Save(string fileName)
 		{
@@ -157,6 +157,7 @@ namespace KSeFManager
 		{
 			json.Clear();
 			json.Append(File.ReadAllText(fileName));
+			external = true;
 		}
 		public Stream ToStream()
 		{

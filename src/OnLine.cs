@@ -132,10 +132,9 @@ namespace KSeFManager
 			json.Open("queryCriteria");
 			json.Add("subjectType", subject);
 			json.Add("type", "incremental");
-			// The value is formatted as given and a fixed milliseconds-and-Z suffix is appended.
-			// It is not converted to UTC first.
-			json.Add("acquisitionTimestampThresholdFrom", fromDate.ToString("s").Replace(' ', 'T') + ".000Z");
-			json.Add("acquisitionTimestampThresholdTo", toDate.ToString("s").Replace(' ', 'T') + ".000Z");
+			// The value is converted to UTC, and a fixed milliseconds-and-Z suffix is appended.
+			json.Add("acquisitionTimestampThresholdFrom", fromDate.ToUniversalTime().ToString("s").Replace(' ', 'T') + ".000Z");
+			json.Add("acquisitionTimestampThresholdTo", toDate.ToUniversalTime().ToString("s").Replace(' ', 'T') + ".000Z");
 			json.Close();
 
 			// Only the first page, of at most 100 results, is requested.

@@ -104,12 +104,13 @@ namespace KSeFManager.Tests
 		{
 			JSON json = new JSON();
 			json.Open("object");
-			json.Add("text", "a");
+			json.Add("text", "a\"");
+			json.Add("none", null);
 			json.Add("empty", "");
 			json.Add("zero", 0);
 			json.Add("size", (Int64)5);
 			json.OpenTable("list");
-			foreach (string role in new[] { "r1", "r2" })
+			foreach (string role in new[] { "r1", "", "r2" })
 			{
 				json.Open();
 				json.Add("role", role);
@@ -118,7 +119,7 @@ namespace KSeFManager.Tests
 			json.CloseTable();
 			json.Close();
 
-			Assert.Equal("{\"object\":{\"text\":\"a\",\"size\":5,\"list\":[{\"role\":\"r1\"},{\"role\":\"r2\"}]}}", new JavaScriptSerializer().Serialize(new JavaScriptSerializer().DeserializeObject(json.ToString())));
+			Assert.Equal("{\"object\":{\"text\":\"a\\\"\",\"none\":null,\"size\":5,\"list\":[{\"role\":\"r1\"},{},{\"role\":\"r2\"}]}}", new JavaScriptSerializer().Serialize(new JavaScriptSerializer().DeserializeObject(json.ToString())));
 		}
 
 		[Fact]
@@ -149,11 +150,15 @@ namespace KSeFManager.Tests
 			string token = Session();
 			Send(token, "FV3");
 			Send(token, "FV4");
-			string from = DateTime.UtcNow.AddDays(-1).ToString("yyyy-MM-dd"), to = DateTime.UtcNow.AddDays(1).ToString("yyyy-MM-dd");
+			string from = DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd"), to = DateTime.Now.AddDays(1).ToString("yyyy-MM-dd");
 
 			Assert.Contains("\"numberOfElements\":2", fixture.Run("QueryInvoiceSync", token, "subject1", from, to));
 			Assert.Contains("\"numberOfElements\":0", fixture.Run("QueryInvoiceSync", token, "subject2", from, to));
 			Assert.Contains("\"numberOfElements\":0", fixture.Run("QueryInvoiceSync", token, "subject1", "2020-01-01", "2020-12-31"));
+			// The dates are the caller's local time: at UTC+14 this window holds the last hour.
+			Environment.SetEnvironmentVariable("TZ", "Etc/GMT-14");
+			Assert.Contains("\"numberOfElements\":2", fixture.Run("QueryInvoiceSync", token, "subject1", DateTime.UtcNow.AddHours(13).ToString("s"), DateTime.UtcNow.AddHours(14).ToString("s")));
+			Environment.SetEnvironmentVariable("TZ", null);
 		}
 
 		[Fact]
@@ -169,9 +174,9 @@ namespace KSeFManager.Tests
 		public void CredentialsGrantAndRevokeShowInQueryCredentialSync()
 		{
 			string token = Session();
-			fixture.Run("CredentialsGrant", token, "90010112345", "pesel", "Jan", "invoice_read invoice_write");
+			fixture.Run("CredentialsGrant", token, "90010112345", "pesel", "Jan\\Office", "invoice_read invoice_write");
 			fixture.Run("CredentialsGrant", token, "2222222222", "nip", "Office", "credentials_read");
-			Assert.Contains("\"identifier\":\"90010112345\",\"type\":\"pesel\",\"description\":\"Jan\",\"roles\":[\"invoice_read\",\"invoice_write\"]", fixture.Run("QueryCredentialSync", token));
+			Assert.Contains("\"identifier\":\"90010112345\",\"type\":\"pesel\",\"description\":\"Jan\\\\Office\",\"roles\":[\"invoice_read\",\"invoice_write\"]", fixture.Run("QueryCredentialSync", token));
 
 			fixture.Run("Revoke", token, "90010112345", "pesel", "invoice_write");
 			Assert.Contains("\"roles\":[\"invoice_read\"]},{\"identifier\":\"2222222222\",\"type\":\"nip\",\"description\":\"Office\",\"roles\":[\"credentials_read\"]", fixture.Run("QueryCredentialSync", token));
