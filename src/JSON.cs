@@ -94,21 +94,21 @@ namespace KSeFManager
 				{
 					v = "1";
 				}
-				else if (required && !(bool)value)
+				else if (required)
 				{
 					v = "0";
 				}
 			}
 			else if (value is int)
 			{
-				if (required || (!required && (int)value != 0))
+				if (required || (int)value != 0)
 				{
 					v = value.ToString();
 				}
 			}
 			else if (value is Int64)
 			{
-				if (required || (!required && (Int64)value != 0))
+				if (required || (Int64)value != 0)
 				{
 					v = value.ToString();
 				}
