@@ -37,8 +37,7 @@ namespace KSeFManager
 			json.OpenTable("credentialsRoleList");
 			// Each space-separated role becomes one list entry and also serves as its description.
 			// An empty string gives one entry with no members.
-			string[] rolesList = roles.Split(' ');
-			foreach (string role in rolesList)
+			foreach (string role in roles.Split(' '))
 			{
 				json.Open();
 				json.Add("roleType", role);
@@ -62,8 +61,7 @@ namespace KSeFManager
 			json.Close();
 			json.Add("description", description);
 			json.OpenTable("credentialsRoleList");
-			string[] rolesList = roles.Split(' ');
-			foreach (string role in rolesList)
+			foreach (string role in roles.Split(' '))
 			{
 				json.Open();
 				json.Add("roleType", role);
@@ -85,8 +83,7 @@ namespace KSeFManager
 			json.Add("type", type);
 			json.Close();
 			json.OpenTable("credentialsRoleList");
-			string[] rolesList = roles.Split(' ');
-			foreach (string role in rolesList)
+			foreach (string role in roles.Split(' '))
 			{
 				json.Open();
 				json.Add("roleType", role);
