@@ -191,13 +191,13 @@ namespace KSeFManager
 			// The challenge timestamp is converted to UTC and counted in milliseconds from the
 			// Unix epoch. A timestamp 1.5 s after the epoch gives "token|1500".
 			DateTime challengeTimestamp = DateTime.Parse(timestamp).ToUniversalTime();
-			TimeSpan epoch = challengeTimestamp - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-			string paypoint = token + "|" + epoch.TotalMilliseconds.ToString();
+			TimeSpan sinceEpoch = challengeTimestamp - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+			string payload = token + "|" + sinceEpoch.TotalMilliseconds.ToString();
 
 			// The embedded key is in X.509 SubjectPublicKeyInfo form. Token and time are encrypted
 			// with PKCS#1 v1.5 padding and sent as base64.
-			RSACryptoServiceProvider cert = Utils.DecodeX509PublicKey(Convert.FromBase64String("MIIBIjANBgkqhkiG9w0BAQEFAAOCAQ8AMIIBCgKCAQEAtCVoNVHGeaOwmzuFMiScJozTbh+ULVtQYmRNTON+20ilBOqkHrJRUZCtXUg0w+ztYMvWFr4U74ykGMnEYODT7l2F8JGuJeE9YGK8hKqaY5h0YYxJW7fWybZOxQJhwXzuasjKt/OHYWrI6SmL96bSanr6MwGNr6yiNQV3R6EFB/wpZ4scwh8ZfEs0kk29uIgZVEbkq+9n/xRQjbAtaQs6eiDb4AUOBd7nm4+Uis5goHkjTtJwmhcpQq5Vw7lug3FUsn7/luNyCVhaR4BkpB3NVexxepYSByJneFrOgOh/3GilK2a47WPAEVG3hRQAiGBUR0m7Ev7WYboQtA1TI7hc6wIDAQAB"));
-			byte[] buffer = cert.Encrypt(Encoding.ASCII.GetBytes(paypoint), RSAEncryptionPadding.Pkcs1);
+			RSACryptoServiceProvider publicKey = Utils.DecodeX509PublicKey(Convert.FromBase64String("MIIBIjANBgkqhkiG9w0BAQEFAAOCAQ8AMIIBCgKCAQEAtCVoNVHGeaOwmzuFMiScJozTbh+ULVtQYmRNTON+20ilBOqkHrJRUZCtXUg0w+ztYMvWFr4U74ykGMnEYODT7l2F8JGuJeE9YGK8hKqaY5h0YYxJW7fWybZOxQJhwXzuasjKt/OHYWrI6SmL96bSanr6MwGNr6yiNQV3R6EFB/wpZ4scwh8ZfEs0kk29uIgZVEbkq+9n/xRQjbAtaQs6eiDb4AUOBd7nm4+Uis5goHkjTtJwmhcpQq5Vw7lug3FUsn7/luNyCVhaR4BkpB3NVexxepYSByJneFrOgOh/3GilK2a47WPAEVG3hRQAiGBUR0m7Ev7WYboQtA1TI7hc6wIDAQAB"));
+			byte[] buffer = publicKey.Encrypt(Encoding.ASCII.GetBytes(payload), RSAEncryptionPadding.Pkcs1);
 			XML xml = new XML();
 
 			xml.Open("ns3:InitSessionTokenRequest",
